@@ -25,8 +25,8 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         {
             try
             {
-                // Settings come from the config file of the running executable.
-                Configuration config = ConfigurationManager.OpenExeConfiguration(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+                // Settings come from the config file of the program's own executable.
+                Configuration config = ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetEntryAssembly().Location);
                 InitializeComponent();
                 serverText.Text = config.AppSettings.Settings["Server"]?.Value ?? "";
                 databaseText.Text = config.AppSettings.Settings["Database"]?.Value ?? "";
@@ -48,7 +48,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         {
             try
             {
-                Configuration config = ConfigurationManager.OpenExeConfiguration(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+                Configuration config = ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetEntryAssembly().Location);
                 // Clearing and re-adding leaves exactly these seven keys in the file.
                 config.AppSettings.Settings.Clear();
                 config.AppSettings.Settings.Add("Server", serverText.Text);
@@ -957,6 +957,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             // 
             AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
+            Font = new System.Drawing.Font("Segoe UI", 9F);
             ClientSize = new System.Drawing.Size(1164, 638);
             Controls.Add(processGroupBox);
             Controls.Add(infoTextBox);

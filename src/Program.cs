@@ -1,0 +1,14 @@
+using System;
+
+namespace DisturbanceLibraryLoaderAndSynchronizationApplication
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.Run(new Application());
+        }
+    }
+}

@@ -1,0 +1,32 @@
+CREATE DATABASE [DatabaseName]
+GO
+USE [DatabaseName]
+GO
+CREATE TABLE [File]
+(
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    Name VARCHAR(260) NOT NULL,
+    Path VARCHAR(1000) NOT NULL,
+    ProcessedDate DATETIME NOT NULL,
+    FileHash INT NOT NULL,
+    Processed BIT NOT NULL,
+    PrepositionedZip BIT NOT NULL
+)
+GO
+CREATE TABLE AdditionalField
+(
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    Name VARCHAR(200) NOT NULL,
+    Description VARCHAR(200) NULL
+)
+GO
+CREATE TABLE AdditionalFieldValue
+(
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    FileID INT NOT NULL REFERENCES [File](ID),
+    AdditionalFieldID INT NOT NULL REFERENCES AdditionalField(ID),
+    Value VARCHAR(1000) NULL,
+    Type VARCHAR(50) NULL,
+    Units VARCHAR(50) NULL
+)
+GO
