@@ -409,7 +409,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         {
             AppendTextBox("Processing files in the Import Folder...");
 
-            string dataFilesPath = exportFolderText.Text + "\\" + DataFilesFolder;
+            string dataFilesPath = exportFolderText.Text + Path.DirectorySeparatorChar + DataFilesFolder;
             Directory.CreateDirectory(dataFilesPath);
 
             try
@@ -422,8 +422,8 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                         FileInfo fileInfo = new FileInfo(file);
                         // Mirrors the path relative to the import folder. For example, import
                         // "C:\in" and file "C:\in\sub\a.csv" give "<export>\DataFiles\sub\a.csv".
-                        // The import text must not end in a backslash for the prefix to match.
-                        string exportPath = Path.Combine(dataFilesPath, fileInfo.FullName.Replace(importFolderText.Text + "\\", ""));
+                        // The import text must not end in a separator for the prefix to match.
+                        string exportPath = Path.Combine(dataFilesPath, fileInfo.FullName.Replace(importFolderText.Text + Path.DirectorySeparatorChar, ""));
                         byte[] data = File.ReadAllBytes(fileInfo.FullName);
 
                         Crc32 crc = new Crc32();
@@ -454,14 +454,14 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                         }
 
                         record.Processed = true;
+                        record.FileHash = crcValue;
                         UpdateFileRecord(record);
 
                         // Removing the file name from the export path leaves its directory, which
                         // is created before the copy.
                         Directory.CreateDirectory(exportPath.Replace(record.Name, ""));
-                        // File.Copy does not overwrite, so an existing target throws, and the
-                        // catch below reports it for this file only.
-                        File.Copy(file, exportPath);
+                        // A changed file overwrites its earlier copy.
+                        File.Copy(file, exportPath, true);
                         AppendTextBox($"Import process completed for {file}...");
                     }
                     catch(Exception exception)
@@ -479,7 +479,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         private void ProcessExportFolder()
         {
             AppendTextBox("Processing files in the Export Folder...");
-            string dataFilesPath = exportFolderText.Text + "\\" + DataFilesFolder;
+            string dataFilesPath = exportFolderText.Text + Path.DirectorySeparatorChar + DataFilesFolder;
 
             try
             {
@@ -491,7 +491,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                         FileInfo fileInfo = new FileInfo(file);
                         // Reverse of the import mapping. An exported file is kept only while its
                         // counterpart exists at the same relative path under the import folder.
-                        string importPath = Path.Combine(importFolderText.Text, fileInfo.FullName.Replace(dataFilesPath + "\\", ""));
+                        string importPath = Path.Combine(importFolderText.Text, fileInfo.FullName.Replace(dataFilesPath + Path.DirectorySeparatorChar, ""));
                         if (File.Exists(importPath))
                         {
                             continue;
@@ -508,8 +508,10 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                     }
                 }
 
+                // The list has parents before their children, so it is walked backwards to remove
+                // the deepest folders first.
                 string[] directoryList = Directory.GetDirectories(dataFilesPath, "*", new EnumerationOptions() { RecurseSubdirectories = true });
-                foreach (string directory in directoryList)
+                foreach (string directory in directoryList.Reverse())
                 {
                     // Only directories with no files anywhere beneath them are removed.
                     int fileCount = Directory.GetFiles(directory, "*", new EnumerationOptions() { RecurseSubdirectories = true }).Length;
@@ -527,7 +529,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         {
             AppendTextBox("Processing prepositioned zip files in the Export Folder...");
 
-            string prepositionedZipPath = exportFolderText.Text + "\\" + PrepositionedZipFilesFolder;
+            string prepositionedZipPath = exportFolderText.Text + Path.DirectorySeparatorChar + PrepositionedZipFilesFolder;
             Directory.CreateDirectory(prepositionedZipPath);
 
             try
@@ -558,10 +560,10 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             {
                 // Every name in this list gets an archive of the whole DataFiles folder.
                 string[] allFiles = { "allfiles.zip" };
-                string dataFilesPath = exportFolderText.Text + "\\" + DataFilesFolder;
+                string dataFilesPath = exportFolderText.Text + Path.DirectorySeparatorChar + DataFilesFolder;
                 foreach (string zipFile in allFiles)
                 {
-                    string zipPath = prepositionedZipPath + "\\" + zipFile;
+                    string zipPath = prepositionedZipPath + Path.DirectorySeparatorChar + zipFile;
                     // The zip folder sits beside DataFiles, not inside it, so the archive never
                     // contains itself.
                     ZipFile.CreateFromDirectory(dataFilesPath, zipPath);
@@ -778,6 +780,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             databaseText.Name = "databaseText";
             databaseText.Size = new System.Drawing.Size(144, 23);
             databaseText.TabIndex = 1;
+            databaseText.TextChanged += new EventHandler(databaseText_TextChanged);
             // 
             // serverText
             // 
