@@ -26,7 +26,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             try
             {
                 // Settings come from the config file of the program's own executable.
-                Configuration config = ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetEntryAssembly().Location);
+                Configuration config = ConfigurationManager.OpenExeConfiguration(typeof(Application).Assembly.Location);
                 InitializeComponent();
                 serverText.Text = config.AppSettings.Settings["Server"]?.Value ?? "";
                 databaseText.Text = config.AppSettings.Settings["Database"]?.Value ?? "";
@@ -48,7 +48,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         {
             try
             {
-                Configuration config = ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetEntryAssembly().Location);
+                Configuration config = ConfigurationManager.OpenExeConfiguration(typeof(Application).Assembly.Location);
                 // Clearing and re-adding leaves exactly these seven keys in the file.
                 config.AppSettings.Settings.Clear();
                 config.AppSettings.Settings.Add("Server", serverText.Text);
