@@ -55,21 +55,15 @@ namespace Gemstone.PQDS
         /// </summary>
         public void ReadFromFile(string fileName)
         {
-            List<MetaDataTag> tags = new List<MetaDataTag>();
-
             foreach (string line in File.ReadLines(fileName))
             {
                 string[] fields = line.Split(',').Select(field => field.Trim().Trim('"')).ToArray();
 
                 if (fields[0].Equals("waveform-data", StringComparison.OrdinalIgnoreCase))
-                {
-                    MetaData.Clear();
-                    MetaData.AddRange(tags);
                     return;
-                }
 
                 if (fields.Length >= 5)
-                    tags.Add(new MetaDataTag(fields[0], fields[1], fields[2], fields[3]));
+                    MetaData.Add(new MetaDataTag(fields[0], fields[1], fields[2], fields[3]));
             }
             throw new InvalidDataException($"{fileName} is not a PQDS file: it has no waveform-data header");
         }

@@ -60,7 +60,7 @@ def decode_number(kind, raw):
             return EPOCH + datetime.timedelta(days=days, minutes=minutes)
         days, ticks = struct.unpack("<iI", raw)
         return EPOCH + datetime.timedelta(days=days, milliseconds=ticks * 10 / 3)
-    return int.from_bytes(raw, "little", signed=True)
+    return int.from_bytes(raw, "little", signed=len(raw) > 1)  # tinyint is unsigned
 
 
 class Reader:
