@@ -4,6 +4,8 @@ using System.Windows.Forms;
 using System.Data;
 using System.Data.SqlClient;
 using System.Configuration;
+using System.Security.Cryptography;
+using System.Text;
 using System.Linq;
 using Gemstone.Data;
 using Gemstone.Data.Model;
@@ -31,7 +33,9 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                 serverText.Text = config.AppSettings.Settings["Server"]?.Value ?? "";
                 databaseText.Text = config.AppSettings.Settings["Database"]?.Value ?? "";
                 credentialText.Text = config.AppSettings.Settings["Credential"]?.Value ?? "";
-                passwordText.Text = config.AppSettings.Settings["Password"]?.Value ?? "";
+                // The password is kept encrypted for the current user, never as plain text.
+                string protectedPassword = config.AppSettings.Settings["ProtectedPassword"]?.Value;
+                passwordText.Text = protectedPassword == null ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedPassword), null, DataProtectionScope.CurrentUser));
                 // Only the exact text "True" turns integrated security on; a missing or other
                 // value leaves it off.
                 useCurrentUserCheckbox.Checked = (config.AppSettings.Settings["UseIntegratedSecurity"]?.Value ?? "False") == "True";
@@ -54,7 +58,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                 config.AppSettings.Settings.Add("Server", serverText.Text);
                 config.AppSettings.Settings.Add("Database", databaseText.Text);
                 config.AppSettings.Settings.Add("Credential", credentialText.Text);
-                config.AppSettings.Settings.Add("Password", passwordText.Text);
+                config.AppSettings.Settings.Add("ProtectedPassword", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(passwordText.Text), null, DataProtectionScope.CurrentUser)));
                 config.AppSettings.Settings.Add("ImportFolder", importFolderText.Text);
                 config.AppSettings.Settings.Add("ExportFolder", exportFolderText.Text);
                 config.AppSettings.Settings.Add("UseIntegratedSecurity", useCurrentUserCheckbox.Checked ? "True" : "False");
@@ -147,7 +151,8 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                         else
                         {
                             // Returning here skips the re-enable at the end, so Connect stays
-                            // disabled until the Initialize click turns it back on.
+                            // disabled until the Initialize click or an edit of the connection
+                            // settings turns it back on.
                             AppendTextBox("Database does not exist, run Initialize script...");
                             initializeDBButton.Visible = true;
                             return;
@@ -182,26 +187,30 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
 
         /// <summary>
         /// Any change to the connection settings makes an earlier "database does not exist" result
-        /// stale, so Initialize is hidden.
+        /// stale, so Initialize is hidden and Connect is enabled again.
         /// </summary>
         private void serverText_TextChanged(object sender, EventArgs e)
         {
             initializeDBButton.Visible = false;
+            connectButton.Enabled = true;
         }
 
         private void databaseText_TextChanged(object sender, EventArgs e)
         {
             initializeDBButton.Visible = false;
+            connectButton.Enabled = true;
         }
 
         private void credentialText_TextChanged(object sender, EventArgs e)
         {
             initializeDBButton.Visible = false;
+            connectButton.Enabled = true;
         }
 
         private void passwordText_TextChanged(object sender, EventArgs e)
         {
             initializeDBButton.Visible = false;
+            connectButton.Enabled = true;
         }
 
         private void importFolderText_TextChanged(object sender, EventArgs e)
@@ -242,10 +251,12 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
         private void processButton_Click(object sender, EventArgs e)
         {
             // Order matters: import first, then prune files no longer imported, then zip what
-            // remains in the export folder.
+            // remains in the export folder. Pruning and the zip each run only while checked.
             ProcessImportFolder();
-            ProcessExportFolder();
-            PrepositionZipFiles();
+            if (pruneDBCheckBox.Checked)
+                ProcessExportFolder();
+            if (allZipCheck.Checked)
+                PrepositionZipFiles();
         }
 
         private void clearButton_Click(object sender, EventArgs e)
@@ -422,8 +433,9 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                         FileInfo fileInfo = new FileInfo(file);
                         // Mirrors the path relative to the import folder. For example, import
                         // "C:\in" and file "C:\in\sub\a.csv" give "<export>\DataFiles\sub\a.csv".
-                        // The import text must not end in a separator for the prefix to match.
-                        string exportPath = Path.Combine(dataFilesPath, fileInfo.FullName.Replace(importFolderText.Text + Path.DirectorySeparatorChar, ""));
+                        // The import folder is taken as a full path without a trailing separator,
+                        // so the prefix matches the file's full name.
+                        string exportPath = Path.Combine(dataFilesPath, fileInfo.FullName.Replace(Path.GetFullPath(importFolderText.Text).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, ""));
                         byte[] data = File.ReadAllBytes(fileInfo.FullName);
 
                         Crc32 crc = new Crc32();
@@ -491,7 +503,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                         FileInfo fileInfo = new FileInfo(file);
                         // Reverse of the import mapping. An exported file is kept only while its
                         // counterpart exists at the same relative path under the import folder.
-                        string importPath = Path.Combine(importFolderText.Text, fileInfo.FullName.Replace(dataFilesPath + Path.DirectorySeparatorChar, ""));
+                        string importPath = Path.Combine(importFolderText.Text, fileInfo.FullName.Replace(Path.GetFullPath(dataFilesPath) + Path.DirectorySeparatorChar, ""));
                         if (File.Exists(importPath))
                         {
                             continue;

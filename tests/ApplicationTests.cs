@@ -107,7 +107,9 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication.Tests
             Field<TextBox>("credentialText").Text = "operator";
             Field<CheckBox>("useCurrentUserCheckbox").Checked = true;
             m_form.Close();
-            Assert.Contains("\"operator\"", File.ReadAllText(typeof(Application).Assembly.Location + ".config"));
+            string config = File.ReadAllText(typeof(Application).Assembly.Location + ".config");
+            Assert.Contains("\"operator\"", config);
+            Assert.DoesNotContain("Stand-in1", config);
 
             m_form = new Application();
             Assert.Equal(m_server.Server, Field<TextBox>("serverText").Text);
@@ -160,13 +162,15 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication.Tests
         }
 
         [Fact]
-        public void EditingTheDatabaseNameHidesInitialize()
+        public void EditingTheDatabaseNameHidesInitializeAndEnablesConnect()
         {
             Click("connectButton");
             Assert.True(Field<Button>("initializeDBButton").Visible);
+            Assert.False(Field<Button>("connectButton").Enabled);
 
             Field<TextBox>("databaseText").Text = "Other";
             Assert.False(Field<Button>("initializeDBButton").Visible);
+            Assert.True(Field<Button>("connectButton").Enabled);
         }
 
         [Fact]
@@ -219,6 +223,8 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication.Tests
         {
             WriteImport("a.csv", PQDSText);
             WriteImport(Path.Combine("deep", "er", "est", "gone.csv"), PQDSText);
+            Field<TextBox>("importFolderText").Text = m_import + Path.DirectorySeparatorChar;
+            Field<TextBox>("exportFolderText").Text = m_export + Path.DirectorySeparatorChar;
             InitializeAndConnect();
             Click("processButton");
             Assert.True(File.Exists(Path.Combine(m_export, "DataFiles", "deep", "er", "est", "gone.csv")));
@@ -230,6 +236,22 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication.Tests
             Assert.True(File.Exists(Path.Combine(m_export, "DataFiles", "a.csv")));
             Assert.Equal(0L, Convert.ToInt64(Query("SELECT COUNT(*) FROM [File] WHERE Name = 'gone.csv'")));
             Assert.Equal(2L, Convert.ToInt64(Query("SELECT COUNT(*) FROM AdditionalFieldValue")));
+            Assert.Equal(PQDSText, File.ReadAllText(Path.Combine(m_import, "a.csv")));
+        }
+
+        [Fact]
+        public void ProcessPrunesAndZipsOnlyWhileTheirBoxesAreChecked()
+        {
+            WriteImport("a.csv", PQDSText);
+            Field<CheckBox>("pruneDBCheckBox").Checked = false;
+            Field<CheckBox>("allZipCheck").Checked = false;
+            InitializeAndConnect();
+            Click("processButton");
+
+            File.Delete(Path.Combine(m_import, "a.csv"));
+            Click("processButton");
+            Assert.True(File.Exists(Path.Combine(m_export, "DataFiles", "a.csv")));
+            Assert.False(File.Exists(Path.Combine(m_export, "PrepositionedZipFiles", "allfiles.zip")));
         }
 
         [Fact]
