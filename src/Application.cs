@@ -338,12 +338,12 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             return record;
         }
 
-        private void SetAdditionalFieldValueRecord(int addtionalFieldID, int fileID, MetaDataTag metaDataTag)
+        private void SetAdditionalFieldValueRecord(int additionalFieldID, int fileID, MetaDataTag metaDataTag)
         {
             using AdoDataConnection connection = new AdoDataConnection(GetConnectionString(), DataProvider);
 
             TableOperations<AdditionalFieldValue> table = new TableOperations<AdditionalFieldValue>(connection);
-            AdditionalFieldValue record = table.QueryRecordWhere("FileID = {0} AND AdditionalFieldID = {1}", fileID, addtionalFieldID);
+            AdditionalFieldValue record = table.QueryRecordWhere("FileID = {0} AND AdditionalFieldID = {1}", fileID, additionalFieldID);
 
             if (record == null)
             {
@@ -353,7 +353,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                 {
                     ID = 0,
                     FileID = fileID,
-                    AdditionalFieldID = addtionalFieldID
+                    AdditionalFieldID = additionalFieldID
                 };
             }
             // Value, type and units are overwritten on every import of the file.
