@@ -225,7 +225,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                 }
                 catch(Exception)
                 {
-                    importCount.Text = $"Bad folder path";
+                    importCount.Text = "Bad folder path";
                 }
             }
             processButton.Enabled = ProcessButtonEnabled();
@@ -242,7 +242,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
                 }
                 catch(Exception)
                 {
-                    exportCount.Text = $"Bad folder path";
+                    exportCount.Text = "Bad folder path";
                 }
             }
             processButton.Enabled = ProcessButtonEnabled();
@@ -589,7 +589,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
 
                     // Zip records are created already processed and flagged as prepositioned, with
                     // the zip path as their path.
-                    Model.File record = GetFileRecord(fileInfo, crcValue, zipPath, true, true);
+                    GetFileRecord(fileInfo, crcValue, zipPath, true, true);
                     AppendTextBox($"Zip process created {zipFile}...");
                 }
             }

@@ -68,7 +68,7 @@ namespace Gemstone.Data
         internal IDbCommand CreateCommand(string sqlFormat, object[] parameters)
         {
             IDbCommand command = Connection.CreateCommand();
-            command.CommandText = parameters.Length == 0 ? sqlFormat : string.Format(sqlFormat, parameters.Select((value, index) => (object)$"@p{index}").ToArray());
+            command.CommandText = parameters.Length == 0 ? sqlFormat : string.Format(sqlFormat, parameters.Select((value, index) => $"@p{index}").ToArray());
 
             for (int index = 0; index < parameters.Length; index++)
             {
