@@ -48,6 +48,10 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             }
         }
 
+        #endregion
+
+        #region Methods
+
         private void Application_Close(object sender, EventArgs e)
         {
             try
@@ -1001,6 +1005,7 @@ namespace DisturbanceLibraryLoaderAndSynchronizationApplication
             }
             base.Dispose(disposing);
         }
+
+        #endregion
     }
-    #endregion
 }
